@@ -251,10 +251,10 @@ namespace Obtanix.Utility
 		/// <returns>The decoded <see cref="TimeSpan"/>.</returns>
 		public TimeSpan ReadTimer(float resolution)
 		{
-			// NOTE: Math.Round prevents round off errors for small values of resolution
+			// NOTE: The resolution is taken as a Decimal, so small values of resolution give exact ticks.
 			// This case is needed for the speedfeedbackresolution, which is the
 			// smallest resolution used in the protocol (1/4000=0.00025 sec);
-			return new TimeSpan((long)(Math.Round(resolution * 1e7 * this.ReadUInt32())));
+			return new TimeSpan((long)(Math.Round((decimal)resolution * TimeSpan.TicksPerSecond * this.ReadUInt32())));
 		}
 
 		/// <summary>
@@ -264,9 +264,9 @@ namespace Obtanix.Utility
 		/// <param name="resolution">The resolution of the <see cref="TimeSpan"/> to be encoded.</param>
 		public void WriteTimer(TimeSpan value, float resolution)
 		{
-			// Ceiling rounds any fractional tick up, so a span between two resolution steps is
-			// written as the next step.
-			WriteUInt32((uint)Math.Ceiling(value.TotalSeconds / resolution));
+			// Ceiling rounds any fractional step up, so a span between two resolution steps is
+			// written as the next step. Decimal keeps a step such as 0.01 exact.
+			WriteUInt32((uint)Math.Ceiling(value.Ticks / ((decimal)resolution * TimeSpan.TicksPerSecond)));
 		}
 
 		/// <summary>
@@ -279,7 +279,7 @@ namespace Obtanix.Utility
 			var microseconds = this.ReadUInt32();
 			// The second word holds microseconds. For example, seconds 2 and microseconds 500000
 			// decode as 2.5 s.
-			return TimeSpan.FromSeconds(seconds + microseconds / 1000000D);
+			return TimeSpan.FromSeconds(seconds, 0, microseconds);
 		}
 
 		/// <summary>
@@ -461,8 +461,9 @@ namespace Obtanix.Utility
 			}
 
 			var equal = true;
-			// The comparison starts from each stream's current position, not from 0, and it moves
-			// both positions.
+			// The comparison starts from 0 in both streams, and it moves both positions.
+			this._encodedStream.Position = 0;
+			otherDataStream._encodedStream.Position = 0;
 			for(int i = 0; i < _encodedStream.Length; i++)
 			{
 				if(_encodedStream.ReadByte() != otherDataStream._encodedStream.ReadByte())
