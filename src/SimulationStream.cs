@@ -219,8 +219,9 @@ namespace Obtanix.Utility
 				// Reset positions so stream gets emptied
 				if (_emptyOnFlush)
 				{
-					// Rewinds both cursors so the buffer is reused; unread bytes are dropped.
+					// Rewinds both cursors and cuts the buffer, so unread and old bytes are dropped.
 					this.Position = 0;
+					this.SetLength(0);
 					_writePosition = 0;
 					_readPosition = 0;
 				}
