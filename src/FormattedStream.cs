@@ -286,10 +286,10 @@ namespace Obtanix.Utility
 			{
 				// Only Begin is shifted past the header; Current and End offsets work the same on
 				// the inner stream as here.
-				return _stream.Seek(offset + SizeOfFormatInfo, origin);
+				return _stream.Seek(offset + SizeOfFormatInfo, origin) - SizeOfFormatInfo;
 			}
 
-			return _stream.Seek(offset, origin);
+			return _stream.Seek(offset, origin) - SizeOfFormatInfo;
 		}
 
 		/// <summary>
