@@ -317,13 +317,13 @@ namespace Obtanix.Utility
 
 			// Check for null termination
 			var nullTerminator = decodedString.IndexOf('\0');
-			if (nullTerminator >= 0)
+			if (_stringsNullTerminated && nullTerminator >= 0)
 			{
 				decodedString = decodedString.Substring(0, nullTerminator);
 				// Rewinds to just past the terminator, so the next read starts at the following
-				// field. This assumes that re-encoding the decoded text gives the same byte count
-				// as the original bytes.
-				_encodedStream.Position -= (bytes.Length - encoding.GetByteCount(decodedString + "\0"));
+				// field. The decoder counts the original bytes up to and including the terminator.
+				decodingEncoding.GetDecoder().Convert(bytes, 0, bytes.Length, new char[nullTerminator + 1], 0, nullTerminator + 1, true, out var bytesUsed, out _, out _);
+				_encodedStream.Position -= (bytes.Length - bytesUsed);
 			}
 
 			// Only callers whose encoding uses an exception fallback get an error; all others
@@ -460,8 +460,15 @@ namespace Obtanix.Utility
 				return false;
 			}
 
+			if(_encodedStream == otherDataStream._encodedStream)
+			{
+				return true;
+			}
+
 			var equal = true;
-			// The comparison starts from 0 in both streams, and it moves both positions.
+			// The comparison starts from 0 in both streams; both positions are put back afterwards.
+			var position = this._encodedStream.Position;
+			var otherPosition = otherDataStream._encodedStream.Position;
 			this._encodedStream.Position = 0;
 			otherDataStream._encodedStream.Position = 0;
 			for(int i = 0; i < _encodedStream.Length; i++)
@@ -473,9 +480,9 @@ namespace Obtanix.Utility
 				}
 			}
 
-			// Reset these streams
-			this._encodedStream.Position = 0;
-			otherDataStream._encodedStream.Position = 0;
+			// Restore the callers' places in these streams
+			this._encodedStream.Position = position;
+			otherDataStream._encodedStream.Position = otherPosition;
 
 			return equal;
 		}
@@ -488,9 +495,9 @@ namespace Obtanix.Utility
 		/// </returns>
 		public override int GetHashCode()
 		{
-			// The hash is based on identity while Equals compares content, so two equal instances
-			// can hash differently.
-			return base.GetHashCode();
+			// The hash is taken from what Equals checks before the content, so equal instances
+			// hash alike.
+			return HashCode.Combine(_orderReversed, _stringsNullTerminated, _encodedStream.Length);
 		}
 
 		/// <summary>

@@ -169,9 +169,11 @@ namespace Obtanix.Utility.Tests
 			c.WriteInt32(1);
 
 			Assert.False(a.Equals(b));
+			c.Position = 2;
 			Assert.True(a.Equals(c));
-			Assert.Equal(0, a.Position);
-			Assert.Equal(0, c.Position);
+			Assert.Equal(4, a.Position);
+			Assert.Equal(2, c.Position);
+			Assert.True(a.Equals(a));
 			Assert.False(a.Equals(new MemoryDataStream(true, true)));
 			Assert.False(a.Equals(new MemoryDataStream(a.EncodedData, false, true)));
 		}
