@@ -183,8 +183,8 @@ namespace Obtanix.Utility
 
 			// There is a single wait with no recheck, so a pulse with no new data, as from Close,
 			// continues to the closed check. If that check does not throw, the read returns no
-			// data.
-			Monitor.Wait(_positionLock);
+			// data. A stream closed already is not waited on.
+			if (!_closed) Monitor.Wait(_positionLock);
 
 			if (_closed)
 			{

@@ -30,7 +30,7 @@ namespace Obtanix.Utility.Tests
 		}
 
 		[Fact]
-		public void Close_WakesABlockedReader()
+		public void Close_WakesABlockedReaderAndFailsLaterReads()
 		{
 			var stream = new SimulationStream();
 			Exception error = null;
@@ -42,6 +42,12 @@ namespace Obtanix.Utility.Tests
 			reader.Join();
 			Assert.IsType<IOException>(error);
 			Assert.Equal("Stream closed", error.Message);
+
+			error = null;
+			reader = new Thread(() => error = Record.Exception(() => stream.ReadByte())) { IsBackground = true };
+			reader.Start();
+			Assert.True(reader.Join(5000));
+			Assert.IsType<IOException>(error);
 		}
 
 		[Fact]
