@@ -207,16 +207,16 @@ namespace Obtanix.Utility
 		private void ReadFormat()
 		{
 			var bytes = new byte[SizeOfFormat];
-			// The Read count is not checked, so a stream shorter than the header leaves zero bytes
-			// in the decoded format and version.
-			_stream.Read(bytes, 0, bytes.Length);
+			// Reads until the header is full or the stream ends, so a stream shorter than the header
+			// leaves zero bytes in the decoded format and version.
+			_stream.ReadAtLeast(bytes, bytes.Length, false);
 			if (!BitConverter.IsLittleEndian) Array.Reverse(bytes);
 			// Any value is accepted, including ones that match no FormatTypes member; callers must
 			// check FormatType themselves.
 			_formatType = (FormatTypes)BitConverter.ToUInt64(bytes, 0);
 
 			bytes = new byte[SizeOfVersion];
-			_stream.Read(bytes, 0, bytes.Length);
+			_stream.ReadAtLeast(bytes, bytes.Length, false);
 			if (!BitConverter.IsLittleEndian) Array.Reverse(bytes);
 			_version = BitConverter.ToUInt16(bytes, 0);
 		}
