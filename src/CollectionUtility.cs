@@ -49,7 +49,7 @@ namespace Obtanix.Utility
 		public static bool TryGet<T>(this SerializationInfo info, string memberName, ref T member)
 		{
 			// Checks through this file's CanGetValue extension, not a SerializationInfo member, so
-			// a stored null counts as gettable for any T.
+			// a stored null counts as gettable for any T that can hold null.
 			if (!info.CanGetValue(memberName, typeof(T)))
 			{
 				return false;
@@ -110,11 +110,10 @@ namespace Obtanix.Utility
 				if (iterator.Current.Name.Equals(member))
 				{
 					var currentType = iterator.Current.ObjectType;
-					// A null value matches any requested type, so TryGet can then cast null to T,
-					// which throws for a non-nullable value type.
+					// A null value matches any requested type that can hold null.
 					return
 						iterator.Current.Value == null
-							? true
+							? (!type.IsValueType || Nullable.GetUnderlyingType(type) != null)
 							: (currentType == type
 								|| currentType.GetInterfaces().Contains(type)
 								|| currentType.IsSubclassOf(type));
