@@ -90,14 +90,16 @@ namespace Obtanix.Utility
 				}
 				catch (Exception exception)
 				{
-					if (_exceptionAction == null)
+					// The handler is read once, so a Dispose on another thread cannot null it in between.
+					var exceptionAction = _exceptionAction;
+					if (exceptionAction == null)
 					{
 						// With no exception handler, the exception passes unchanged to whatever
 						// runs the posted work.
 						throw;
 					}
 
-					_exceptionAction(exception);
+					exceptionAction(exception);
 				}
 			}, null);
 		}
