@@ -242,9 +242,9 @@ namespace Obtanix.Utility
 		public void Remove(T item)
 		{
 			// When nothing matches, FirstOrDefault gives a default Entry whose Item is the default
-			// of T, and the null check below then skips the removal.
+			// of T, and the checks below then skip the removal.
 			var entry = _entries.FirstOrDefault(e => item.Equals(e.Item));
-			if (entry.Item != null)
+			if (entry.Item != null && item.Equals(entry.Item))
 			{
 				// List.Remove compares entries by value, so it removes the first entry equal in
 				// both item and priority, which is the one just found.

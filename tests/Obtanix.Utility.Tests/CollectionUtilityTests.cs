@@ -34,6 +34,11 @@ namespace Obtanix.Utility.Tests
 			Assert.Equal("b2", queue.Dequeue());
 			queue.Clear();
 			Assert.Equal(0, queue.Count);
+
+			var numbers = new PriorityQueue<int>();
+			numbers.Enqueue(0, 0);
+			numbers.Remove(7);
+			Assert.Equal(1, numbers.Count);
 		}
 
 		[Fact]
