@@ -332,7 +332,7 @@ namespace Obtanix.Utility
 			{
 				string newMessage = "ReadString failed during parse of {0}. "
 							+ "Characters that failed to parse are marked by {1}";
-				var messageParams = new string[] {decodedString, ReplacementCharacter.ToString()};
+				var messageParams = new string[] {decodedString, ReplacementCharacter};
 				throw new DecoderFallbackException(string.Format(newMessage, messageParams));
 			}
 
