@@ -51,7 +51,7 @@ namespace Obtanix.Utility
 				{
 					// The work runs inline while the lock is held, so callbacks posted from the
 					// creating thread run before Post returns.
-					DoAsyncWork(TimeSpan.FromSeconds(0));
+					DoAsyncWork(TimeSpan.Zero);
 				}
 			}
 		}
